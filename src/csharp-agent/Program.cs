@@ -1,0 +1,26 @@
+using System;
+using CommandLine;
+using Microsoft.Extensions.Logging;
+
+namespace common_agent
+{
+    public class Options
+    {
+        [Option('t', "token", Required = false, HelpText = "token of this agent")]
+        public string Id { get; set; }
+
+        [Option('g', "gateway", Default="127.0.0.1:9090", Required = false, HelpText = "Ip of IoTHub gateway module this agent is supposed to connect to")]
+        public string Gateway { get; set; }
+
+        [Option("version", Required = false, HelpText = "Will print the agent version and quit")]
+        public bool Version { get; set; }
+    }
+    
+    public static class AgentLogging
+    {
+        [Obsolete]
+        private static ILoggerFactory LoggerFactory { get; } = new LoggerFactory().AddConsole().AddDebug();
+        [Obsolete]
+        public static ILogger CreateLogger<T>() => LoggerFactory.CreateLogger<T>();
+    }
+}
