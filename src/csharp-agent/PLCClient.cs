@@ -121,7 +121,7 @@ namespace common_agent
                 return;
             }
 
-            if (_client == null && item.Name != write.Id.Name)
+            if (_client == null)
             {
                 _sender.ValueUpdate(ProtoUtils.StateUpdate(_id,
                     ThingStateDefs.WithErrorStateValue, "write request error, property: '" + item.Name + "', error: 'not connected'"));

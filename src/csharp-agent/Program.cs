@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using CommandLine;
 using Microsoft.Extensions.Logging;
 
@@ -16,6 +17,28 @@ namespace common_agent
         public bool Version { get; set; }
     }
     
+    public static class Program
+    {
+        // the agent type the gateway knows this agent by
+        private const string AgentType = "plc";
+
+        public static void Main(string[] args)
+        {
+            new Parser(settings => { settings.AutoVersion = false; settings.HelpWriter = Console.Error; })
+                .ParseArguments<Options>(args).WithParsed(options =>
+                {
+                    if (options.Version)
+                    {
+                        Console.WriteLine("csharp-agent " + typeof(Program).Assembly.GetName().Version);
+                        return;
+                    }
+
+                    var config = new Dictionary<string, object> {{HubClient.TypeKey, AgentType}};
+                    new HubClient(options.Gateway, options.Id, config, new SimulatedPlcCreator()).Run();
+                });
+        }
+    }
+
     public static class AgentLogging
     {
         [Obsolete]

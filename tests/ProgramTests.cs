@@ -1,0 +1,29 @@
+using System;
+using System.IO;
+using System.Threading.Tasks;
+using Xunit;
+
+namespace tests
+{
+    public class ProgramTests
+    {
+        [Fact]
+        public async Task VersionPrintsAndQuitsEvenWithOtherOptions()
+        {
+            var output = new StringWriter();
+            var console = Console.Out;
+            Console.SetOut(output);
+            try
+            {
+                await Task.Run(() => common_agent.Program.Main(new[] {"--token", "T", "--version"}))
+                    .WaitAsync(TimeSpan.FromSeconds(10));
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
+
+            Assert.StartsWith("csharp-agent 1.0.0", output.ToString());
+        }
+    }
+}
