@@ -23,7 +23,8 @@ namespace tests
                 Console.SetOut(console);
             }
 
-            Assert.StartsWith("csharp-agent 1.0.0", output.ToString());
+            // other tests' loggers may write to the console meanwhile
+            Assert.Contains(output.ToString().Split(Environment.NewLine), line => line == "csharp-agent 1.0.0.0");
         }
     }
 }
