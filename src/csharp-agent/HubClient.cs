@@ -59,7 +59,7 @@ namespace common_agent
             while (true)
             {
                 var channel = new Channel(Gateway, ChannelCredentials.Insecure);
-                var ctsT = new CancellationTokenSource();
+                var ctsT = CancellationTokenSource.CreateLinkedTokenSource(_cancellationToken);
                 var client =
                     new global::Gateway.Gateway.GatewayClient(channel);
                 try
@@ -272,7 +272,7 @@ namespace common_agent
                         ack.Msg = e.Message;
                     }
 
-                    request.RequestStream.WriteAsync(ack);
+                    request.RequestStream.WriteAsync(ack).Wait(ctsToken);
                 }
 
             }
@@ -342,6 +342,7 @@ namespace common_agent
                     commandList.Add(command);
                 }
             },cancellationToken).Wait(cancellationToken);
+            channel.ShutdownAsync().Wait();
             
             return commandList.ToArray();
 

@@ -1,6 +1,7 @@
 // Stand-in for the IoT hub gateway: the real gateway is a server that commands agents and is not part of
 // this project. It sends the commands it reads (one AgentCommand a line, in protobuf JSON) to the agent
-// that connects, waits for each ack, and prints all that the agent sends, one line a message.
+// that connects as they come, without waiting for the acks, and prints all that the agent sends, one line a
+// message, each ack with the command that it answers.
 using System;
 using System.IO;
 using System.Linq;
@@ -57,6 +58,16 @@ namespace gateway_stub
                 throw new RpcException(new Status(StatusCode.NotFound, "unknown agent token"));
             }
 
+            // the agent acks the commands in the order they were sent
+            var sent = System.Threading.Channels.Channel.CreateUnbounded<AgentCommand>();
+            _ = Task.Run(async () =>
+            {
+                while (await requestStream.MoveNext(context.CancellationToken))
+                {
+                    Print("command " + await sent.Reader.ReadAsync() + " ack " + requestStream.Current);
+                }
+            });
+
             while (await _commands.Reader.WaitToReadAsync(context.CancellationToken))
             {
                 var line = await _commands.Reader.ReadAsync(context.CancellationToken);
@@ -76,13 +87,8 @@ namespace gateway_stub
                     continue;
                 }
 
+                await sent.Writer.WriteAsync(command);
                 await responseStream.WriteAsync(command);
-                if (!await requestStream.MoveNext(context.CancellationToken))
-                {
-                    return;
-                }
-
-                Print("command " + command + " ack " + requestStream.Current);
             }
 
             // the input has ended: keep the stream open until the gateway is stopped
