@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using common_agent;
@@ -55,9 +56,9 @@ namespace tests
         }
 
         [Fact]
-        public void AWriteAfterDisconnectIsAnErrorAndThePlcKeepsItsValue()
+        public void AWriteWhileNotConnectedIsAnErrorAndThePlcKeepsItsValue()
         {
-            using var gateway = StartAgent(Thing, Property, Connected, Action("connect"), Write("7", 42),
+            using var gateway = StartAgent(Thing, Property, Connected, Write("7", 3), Action("connect"), Write("7", 42),
                 Action("disconnect"), Write("7", 5), Action("connect"));
 
             gateway.WaitFor(
@@ -67,6 +68,30 @@ namespace tests
             var temp42 = "value update *\"name\": \"temp\" } Changed *\"value\": 42 }";
             var lines = gateway.WaitUntil(printed => printed.Count(line => TestGateway.Matches(temp42, line)) == 2);
             Assert.DoesNotContain(lines, line => TestGateway.Matches("value update *\"value\": 5 }", line));
+            Assert.DoesNotContain(lines, line => TestGateway.Matches("value update *\"value\": 3 }", line));
+        }
+
+        [Fact]
+        public void AnActionThePlcDoesNotHaveIsAnsweredWithAFailure()
+        {
+            using var gateway = StartAgent(Thing, Connected, Action("connect"), Action("reset"), Action("disconnect"),
+                Action("reset"));
+
+            var failed = "action response *\"name\": \"reset\" }*\"status\": \"RESPONSE_ERROR\", \"output\": \"Invalid action\" }";
+            gateway.WaitUntil(printed => printed.Count(line => TestGateway.Matches(failed, line)) == 2);
+        }
+
+        [Fact]
+        public void StopEndsRun()
+        {
+            using var gateway = new TestGateway("T", Thing);
+            var config = new Dictionary<string, object> {{HubClient.TypeKey, "plc"}};
+            var agent = new HubClient(gateway.Address, "T", config, new SimulatedPlcCreator());
+            var run = gateway.StartAgent(() => agent.Run(), agent.Stop);
+            gateway.WaitFor("command { \"thing\"* ack *");
+
+            agent.Stop();
+            Assert.True(run.Join(TimeSpan.FromSeconds(10)));
         }
     }
 }

@@ -123,6 +123,12 @@ namespace tests
                     TimeSpan.FromSeconds(10));
                 Assert.Null(commands);
                 Assert.Equal("command request has no id", err.Message);
+
+                // a gateway slower than the timeout
+                (commands, err) = service.SynchronousRequestCommand(
+                    SingleCommandBuilder.CreateCommand(7, "temp", CommandRequest.Types.CommandType.Read, payload),
+                    TimeSpan.Zero);
+                Assert.Equal((null, Defaults.ErrTimedOut), (commands, err));
             }
         }
     }

@@ -132,6 +132,7 @@ namespace common_agent
             {
                 _sender.ValueUpdate(ProtoUtils.StateUpdate(_id,
                     ThingStateDefs.WithErrorStateValue, "write request error, property: '" + item.Name + "', error: '" + err + "'"));
+                return;
             }
             
             _sender.ValueUpdate(ProtoUtils.DeltaWrite(_id, write.Id.Name, write.Value));
@@ -176,13 +177,14 @@ namespace common_agent
                         "Disconnected from the PLC"));
                     break;
                 default:
-                    if (_client.Action(action))
+                    if (_client != null && _client.Action(action))
                     {
                         return;
                     }
                     
+                    errorMessage = "Invalid action";
                     _sender.ValueUpdate(ProtoUtils.StateUpdate(action.Id.ThingId, ThingStateDefs.ErrorStateValue,
-                        "Invalid action"));
+                        errorMessage));
                     break;
             }
 

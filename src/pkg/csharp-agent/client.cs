@@ -159,6 +159,16 @@ namespace common_agent
                         throw;
                     }
                 }
+                finally
+                {
+                    // each connection has its own channel: the next one must not find this one in the service
+                    if (gwService.GetGatewayClient() == grpcClient)
+                    {
+                        gwService.SetGatewayClient(null);
+                    }
+
+                    channel.ShutdownAsync().Wait();
+                }
 
                 ctsToken.Cancel();
 

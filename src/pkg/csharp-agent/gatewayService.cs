@@ -165,10 +165,10 @@ namespace common_agent
         {
             CancellationTokenSource syncToken = CancellationTokenSource.CreateLinkedTokenSource(_gatewayContext);
             AsyncServerStreamingCall<AgentCommand> stream =
-                _gatewayClient?.SendSyncCommandRequest(request, _grpcMetadata, null, _gatewayContext);
+                _gatewayClient?.SendSyncCommandRequest(request, _grpcMetadata, null, syncToken.Token);
             var commandList = new List<AgentCommand>();
             Errors error = null;
-            Task.Run(async () =>
+            var completed = Task.Run(async () =>
             {
                 if (stream == null) return;
                 while (await stream.ResponseStream.MoveNext(syncToken.Token))
@@ -208,7 +208,14 @@ namespace common_agent
                             return;
                     }
                 }
-            }, syncToken.Token).Wait(syncToken.Token);
+            }, syncToken.Token).Wait(timeout, syncToken.Token);
+
+            if (!completed)
+            {
+                // stop waiting for the commands of the gateway
+                syncToken.Cancel();
+                return (null, Defaults.ErrTimedOut);
+            }
 
             if (error != null)
             {
