@@ -106,7 +106,7 @@ namespace sdk_agent
                 Client client;
                 try
                 {
-                    client = Client.NewClient(AgentConfig.NewBasicConfig("sdk-example", options.Id, options.Gateway, false), null);
+                    client = Client.NewClient(AgentConfig.NewBasicConfig("sdk-example", options.Token, options.Gateway, false), null);
                 }
                 catch (Exception e)
                 {

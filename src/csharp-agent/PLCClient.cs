@@ -228,11 +228,11 @@ namespace common_agent
         public void HandleProperty(Property property)
         {
             _logger.LogInformation("Handle property: " + property.Id.Name + "\r");
-            if (_properties.TryGetValue(property.Id.Name, out var value))
+            if (_properties.TryGetValue(property.Id.Name, out var existingItem))
             {
-              if (value.Type != (DataTypes)property.Type)
+              if (existingItem.Type != (DataTypes)property.Type)
               {
-                  _logger.LogInformation(" Property type is changed so property: " + value +  "  needs to be deleted\r");
+                  _logger.LogInformation(" Property type is changed so property: " + existingItem +  "  needs to be deleted\r");
                   HandlePropertyDelete(property.Id.Name);  
               }
                

@@ -8,7 +8,7 @@ namespace common_agent
     public class Options
     {
         [Option('t', "token", Required = false, HelpText = "token of this agent")]
-        public string Id { get; set; }
+        public string Token { get; set; }
 
         [Option('g', "gateway", Default="127.0.0.1:9090", Required = false, HelpText = "Ip of IoTHub gateway module this agent is supposed to connect to")]
         public string Gateway { get; set; }
@@ -34,7 +34,7 @@ namespace common_agent
                     }
 
                     var config = new Dictionary<string, object> {{HubClient.TypeKey, AgentType}};
-                    new HubClient(options.Gateway, options.Id, config, new SimulatedPlcCreator()).Run();
+                    new HubClient(options.Gateway, options.Token, config, new SimulatedPlcCreator()).Run();
                 });
         }
     }

@@ -75,7 +75,7 @@ namespace common_agent
             return update;
         }
         
-        public static ActionResponse ResponseAction(ulong thinId,string actionId,string action, ResponseStatus status, Value value)
+        public static ActionResponse ResponseAction(ulong thingId,string actionId,string action, ResponseStatus status, Value value)
         {
             
             var response = new ActionExecuted()
@@ -86,20 +86,20 @@ namespace common_agent
                 Output = value
             };
             
-            var id = new ID() {ThingId = thinId, Name = action};
+            var id = new ID() {ThingId = thingId, Name = action};
             var actionResponse = new ActionResponse() {ActionExecuted = response.ToByteString(), Id = id};
             return actionResponse;
         }
         
-        public static Trigger EventTrigger(ulong thinId, string eventName, Value value)
+        public static Trigger EventTrigger(ulong thingId, string eventName, Value value)
         {
-            var actionResponse = new Trigger()
+            var trigger = new Trigger()
             {
-                Id = new ID() {ThingId = thinId, Name = eventName },
+                Id = new ID() {ThingId = thingId, Name = eventName },
                 Value= value.ToByteString()     
             };
            
-            return actionResponse;
+            return trigger;
         }
         
     }

@@ -127,8 +127,8 @@ namespace common_agent
                 }
                 catch (Exception ex)
                 {
-                    bool success = ex.InnerException?.GetType() == typeof(RpcException);
-                    if (success)
+                    bool isRpcException = ex.InnerException?.GetType() == typeof(RpcException);
+                    if (isRpcException)
                     {
                         RpcException info = (RpcException)ex.InnerException;
                         _logger.LogWarning("RpcException status code: " + info.Status.StatusCode);
