@@ -99,7 +99,7 @@ namespace common_agent
             {
                 using var request = client.ReceiveCommand(_metadata, null, ctsToken);
 
-                while (request.ResponseStream.MoveNext((ctsToken)).Result)
+                while (request.ResponseStream.MoveNext(ctsToken).Result)
                 {
                     var command = request.ResponseStream.Current;
                     _logger.LogInformation("Receive command: {0}\r", command.DataCase);
@@ -303,11 +303,10 @@ namespace common_agent
 
             if (_clients.TryGetValue(thingDataKey, out var _))
             {
-                return
-                    ;
+                return;
             }
 
-            _logger.LogInformation("Create PLCClient for thing", Array.Empty<object>());
+            _logger.LogInformation("Create PLCClient for thing");
 
             //Write the data to Dictionary
             var plcClient = new PlcClient(thingDataKey, publisher, _clientConfig,_creator);

@@ -46,8 +46,7 @@ namespace common_agent
         
         public static long GetCurrentUnixTimestampMillis()
         {
-            var timeSpan = (DateTime.UtcNow - UnixEpoch);
-            return (long) timeSpan.TotalMilliseconds;
+            return (long) (DateTime.UtcNow - UnixEpoch).TotalMilliseconds;
         }
         
         public PlcClient(ulong thingDataKey, GatewayPublisher sender, Dictionary<string, object> config, IPlcCreator creator)
@@ -128,7 +127,7 @@ namespace common_agent
                 return;
             }
             
-            if (_client != null && !_client.Write(item, write.Value, out var err))
+            if (!_client.Write(item, write.Value, out var err))
             {
                 _sender.ValueUpdate(ProtoUtils.StateUpdate(_id,
                     ThingStateDefs.WithErrorStateValue, "write request error, property: '" + item.Name + "', error: '" + err + "'"));

@@ -30,12 +30,11 @@ namespace common_agent
         /// <param name="value">The value to be updated. It should comply with the data schema associated with the property or action.</param>
         public void AddTimedDelta(ulong id, string name, long timestamp, Delta.Types.DeltaType type, Value value)
         {
-            Api.ValueUpdated et = new Api.ValueUpdated
+            Api.ValueUpdated valueUpdated = new Api.ValueUpdated
             {
                 Timestamp = timestamp,
                 Value = value
             };
-            var anyMess = et.ToByteString();
             _update.Deltas.Add(new Delta
             {
                 Id = new Api.ID
@@ -44,7 +43,7 @@ namespace common_agent
                     Name = name
                 },
                 Type = type,
-                Value = anyMess
+                Value = valueUpdated.ToByteString()
             });
         }
 
@@ -57,12 +56,11 @@ namespace common_agent
         /// <param name="value">The value to be updated. It should comply with the data schema associated with the property or action.</param>
         public void AddDelta(ulong id, string name, Delta.Types.DeltaType type, Value value)
         {
-            Api.ValueUpdated et = new Api.ValueUpdated
+            Api.ValueUpdated valueUpdated = new Api.ValueUpdated
             {
                 Timestamp = Utils.UnixMilliEpoch(),
                 Value = value
             };
-            var anyMess = et.ToByteString();
             _update.Deltas.Add(new Delta
             {
                 Id = new Api.ID
@@ -71,7 +69,7 @@ namespace common_agent
                     Name = name
                 },
                 Type = type,
-                Value = anyMess
+                Value = valueUpdated.ToByteString()
             });
         }
 
@@ -131,12 +129,11 @@ namespace common_agent
         /// <returns>A delta object.</returns>
         public static Delta CreateTimedDelta(ulong id, string name, long timestamp, Delta.Types.DeltaType type, Value value)
         {
-            Api.ValueUpdated et = new Api.ValueUpdated
+            Api.ValueUpdated valueUpdated = new Api.ValueUpdated
             {
                 Timestamp = timestamp,
                 Value = value
             };
-            var anyMess = et.ToByteString();
             return new Delta
             {
                 Id = new Api.ID
@@ -145,7 +142,7 @@ namespace common_agent
                     Name = name
                 },
                 Type = type,
-                Value = anyMess
+                Value = valueUpdated.ToByteString()
             };
         }
 
@@ -159,12 +156,11 @@ namespace common_agent
         /// <returns>A delta object.</returns>
         public static Delta CreateDelta(ulong id, string name, Delta.Types.DeltaType type, Value value)
         {
-            Api.ValueUpdated et = new Api.ValueUpdated
+            Api.ValueUpdated valueUpdated = new Api.ValueUpdated
             {
                 Timestamp = Utils.UnixMilliEpoch(),
                 Value = value
             };
-            var anyMess = et.ToByteString();
             return new Delta
             {
                 Id = new Api.ID
@@ -173,7 +169,7 @@ namespace common_agent
                     Name = name
                 },
                 Type = type,
-                Value = anyMess
+                Value = valueUpdated.ToByteString()
             };
         }
     }

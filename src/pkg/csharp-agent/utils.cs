@@ -28,8 +28,7 @@ namespace common_agent
         /// </returns>
         public static long UnixMilliEpoch()
         {
-            DateTime utcNow = DateTime.UtcNow;
-            return (long)(utcNow - UnixEpoch).TotalMilliseconds;
+            return (long)(DateTime.UtcNow - UnixEpoch).TotalMilliseconds;
         }
 
         /// <summary>
