@@ -73,7 +73,7 @@ namespace common_agent
         /// ResponseToAction returns a token to Wait for the response to know if the update was successful or not.
         /// </summary>
         /// <param name="response">The action response as defined in the protobuffer.</param>
-        /// <returns>The result returned by the completiondelta function. Should be nilif everything went properly.</returns>
+        /// <returns>A token interface to retrieve the ack from the core.</returns>
         public WaitToken ResponseToAction(ActionResponse response)
         {
             Token token = new Token(_gatewayContext);
@@ -102,7 +102,7 @@ namespace common_agent
         /// TriggerEvent returns a token to Wait for the response to know if the update was successful or not.
         /// </summary>
         /// <param name="trigger">trigger message containing multiple events names and values.</param>
-        /// <returns>The result returned by the completiondelta function. Should be nilif everything went properly.</returns>
+        /// <returns>A token interface to retrieve the ack from the core.</returns>
         public WaitToken TriggerEvent(Trigger trigger)
         {
             Token token = new Token(_gatewayContext);
@@ -131,7 +131,7 @@ namespace common_agent
         /// ASynchronousRequestCommand returns a token to Wait for the response to know if the update was successful or not.
         /// </summary>
         /// <param name="request">A command request message specifying the command type, scope and value to send</param>
-        /// <returns>The result returned by the completiondelta function. Should be nilif everything went properly.</returns>
+        /// <returns>A token interface to retrieve the ack from the core.</returns>
         public WaitToken ASynchronousRequestCommand(CommandRequest request)
         {
             Token token = new Token(_gatewayContext);
@@ -160,7 +160,7 @@ namespace common_agent
         /// SynchronousRequestCommand waits to receive the list of commands to fulfill the action and returns an array
         /// of responses from which the agent might analyze what needs to be done and then how to address them
         /// </summary>
-        /// <returns>The result returned by the completiondelta function. Should be nilif everything went properly.</returns>
+        /// <returns>The commands to fulfill the request, or the error if the request failed or took too long.</returns>
         public (AgentCommand[], Errors) SynchronousRequestCommand(CommandRequest request, TimeSpan timeout)
         {
             CancellationTokenSource syncToken = CancellationTokenSource.CreateLinkedTokenSource(_gatewayContext);
